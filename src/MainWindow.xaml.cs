@@ -70,7 +70,7 @@ namespace qb2
                         // before progress starts.
                         this.Loaded += async (s, e) =>
                         {
-                            await CopyFilesAsync(files, destinationFolder);
+                            await CopyFilesAsync(files, sourcePath, destinationFolder);
                             HandleAutoClose();
                         };
                     }
@@ -90,6 +90,15 @@ namespace qb2
         private void HandleAutoClose()
         {
             int autoCloseValue = GetAutoCloseValue();
+
+            // With "Cancel auto close if errors occur" set, a failed row keeps the window open.
+            using (var key = Registry.CurrentUser.OpenSubKey(@"SOFTWARE\belvimex.net.qbackupper"))
+            {
+                if (key?.GetValue("CancelAutoCloseIfErrors") is 1 && FileCopyItems.Any(i => i.Status == "Error" || i.Status?.StartsWith("Failed") == true))
+                {
+                    return;
+                }
+            }
 
             // 0 closes at once and 1 to 9 start a countdown. Any other value, including the
             // default 10, leaves the window open.
@@ -143,16 +152,16 @@ namespace qb2
                 Interval = TimeSpan.FromSeconds(1)
             };
 
-            // Each tick shows the remaining count and then decrements it, and shutdown happens on
-            // the tick after 0. For 3, the button shows 3, 2 and 1, and the app exits about 4
-            // seconds after start.
+            // The button shows the count from the start, each tick decrements it, and shutdown
+            // happens on the tick that reaches 0. For 3, the button shows 3, 2 and 1, and the app
+            // exits 3 seconds after start.
+            CloseButton.Content = seconds.ToString();
             autoCloseTimer.Tick += (s, e) =>
             {
-                if (seconds > 0)
+                if (--seconds > 0)
                 {
                     // Update the close button to show the countdown
                     CloseButton.Content = seconds.ToString();
-                    seconds--;
                 }
                 else
                 {
@@ -291,8 +300,9 @@ namespace qb2
             }
 
             // Trailing separators are trimmed so "C:\Data\" gives "Data" rather than an empty
-            // name.
-            var backupName = Path.GetFileName(sourcePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar));
+            // name, and "C:\" as its parent.
+            var trimmedPath = sourcePath.TrimEnd(Path.DirectorySeparatorChar, Path.AltDirectorySeparatorChar);
+            var backupName = Path.GetFileName(trimmedPath);
             // The format has no colons, which Windows file names do not allow. It has one-second
             // resolution, so two runs in the same second share a folder, and the overwrite in the
             // copy replaces the files.
@@ -302,7 +312,7 @@ namespace qb2
             {
                 case "--folder":
                     // Get the parent directory of the source path
-                    var parentDirectory = Path.GetDirectoryName(sourcePath) ?? throw new InvalidOperationException("Parent directory not found");
+                    var parentDirectory = Path.GetDirectoryName(trimmedPath) ?? throw new InvalidOperationException("Parent directory not found");
                     return Path.Combine(parentDirectory, "Qbackups", $"{backupName} {timestamp}");
                 case "--background":
                     return Path.Combine(sourcePath, "Qbackups", $"{backupName} {timestamp}");
@@ -311,7 +321,7 @@ namespace qb2
             }
         }
 
-        private async Task CopyFilesAsync(List<string> files, string destinationFolder)
+        private async Task CopyFilesAsync(List<string> files, string sourceFolder, string destinationFolder)
         {
             try
             {
@@ -320,9 +330,8 @@ namespace qb2
                     Directory.CreateDirectory(destinationFolder);
                 }
 
-                // Relative paths are taken against the folder of the first listed file, and that
-                // layout is rebuilt under the destination.
-                string sourceFolder = Path.GetDirectoryName(files.First()) ?? throw new InvalidOperationException("Source folder could not be determined.");
+                // Relative paths are taken against the source folder, and that layout is rebuilt
+                // under the destination.
                 int totalFiles = files.Count;
                 int filesCopied = 0;
                 long totalSize = 0;

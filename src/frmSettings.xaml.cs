@@ -73,6 +73,7 @@ namespace qb2
                     if (key != null)
                     {
                         sliderValue = (int)key.GetValue("AutoCloseSliderValue", 10);
+                        chkCancelCloseIfErrors.IsChecked = (int)key.GetValue("CancelAutoCloseIfErrors", 0) == 1;
                     }
 
                     sldAutoClose.Value = sliderValue;
