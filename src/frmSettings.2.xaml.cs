@@ -41,7 +41,7 @@ namespace qb2
 
             string[] args = Environment.GetCommandLineArgs();
 
-            if (args.Length > 1)
+            if (args.Length > 2)
             {
                 ActiveFolder = args[2];
             }
@@ -230,7 +230,12 @@ namespace qb2
         {
             try
             {
-                if (Registry.CurrentUser.OpenSubKey(registryPath) != null)
+                bool keyExists;
+                using (RegistryKey? key = Registry.CurrentUser.OpenSubKey(registryPath))
+                {
+                    keyExists = key != null;
+                }
+                if (keyExists)
                 {
                     Registry.CurrentUser.DeleteSubKeyTree(registryPath, throwOnMissingSubKey: false);
                 }
@@ -542,6 +547,13 @@ namespace qb2
             if (folderDialog.ShowDialog() == true)
             {
                 string folderPath = folderDialog.SelectedPath;
+
+                // A folder already in the list keeps its saved options and is only selected.
+                if (cmbFolders.Items.Contains(folderPath))
+                {
+                    cmbFolders.SelectedItem = folderPath;
+                    return;
+                }
 
                 // Add folder to ComboBox
                 cmbFolders.Items.Add(folderPath);

@@ -240,7 +240,11 @@ namespace qb2
         {
             try
             {
-                bool keyExists = Registry.CurrentUser.OpenSubKey(registryPath) != null;
+                bool keyExists;
+                using (RegistryKey? key = Registry.CurrentUser.OpenSubKey(registryPath))
+                {
+                    keyExists = key != null;
+                }
                 if (keyExists)
                 {
                     Registry.CurrentUser.DeleteSubKeyTree(registryPath, false);
@@ -378,7 +382,7 @@ namespace qb2
             return !IsClickOnceInstalled();
         }
 
-        static void RunSetupLikeExplorer(string setupExePath)
+        static bool RunSetupLikeExplorer(string setupExePath)
         {
             // 1) normal ShellExecute
             try
@@ -388,7 +392,7 @@ namespace qb2
                     UseShellExecute = true,
                     WorkingDirectory = Path.GetDirectoryName(setupExePath)!
                 });
-                return;
+                return true;
             }
             catch { }
 
@@ -401,9 +405,10 @@ namespace qb2
                     WorkingDirectory = Path.GetDirectoryName(setupExePath)!,
                     CreateNoWindow = true
                 });
-                return;
+                return true;
             }
             catch { }
+            return false;
         }
 
         private async void btnCheckVersion_Click(object sender, RoutedEventArgs e)
@@ -483,7 +488,11 @@ namespace qb2
                 }
 
                 // Launch like Explorer would
-                RunSetupLikeExplorer(setupExe);
+                if (!RunSetupLikeExplorer(setupExe))
+                {
+                    MessageBox.Show("Could not start setup.exe.", "Update", MessageBoxButton.OK, MessageBoxImage.Error);
+                    return;
+                }
 
                 // Close the app; the packaged setup will replace it
                 Application.Current.Shutdown();
@@ -606,6 +615,12 @@ namespace qb2
             if (result == true)
             {
                 string folderPath = commonFolderDialog.SelectedPath;
+                // A folder already in the list keeps its saved options and is only selected.
+                if (cmbFolders.Items.Contains(folderPath))
+                {
+                    cmbFolders.SelectedItem = folderPath;
+                    return;
+                }
                 cmbFolders.Items.Add(folderPath);
                 Dictionary<string, object> defaultOptions = new Dictionary<string, object>
                 {
