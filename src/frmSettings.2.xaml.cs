@@ -28,7 +28,7 @@ namespace qb2
         }
 
         public string exePath;
-        private const string WinvverUrl = "https://qbackupper.example/qb2/winver.txt";
+        private const string WinverUrl = "https://qbackupper.example/qb2/winver.txt";
         private const string UpdateZipUrl = "https://qbackupper.example/qb2/qb2_setup.zip";
         public string ActiveFolder = "C:\\";
 
@@ -313,7 +313,7 @@ namespace qb2
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-                string txt = await http.GetStringAsync(WinvverUrl);
+                string txt = await http.GetStringAsync(WinverUrl);
                 Version? v;
                 return Version.TryParse(txt.Trim(), out v) ? v : null;
             }

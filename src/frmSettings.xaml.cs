@@ -22,7 +22,7 @@ namespace qb2
     {
         private int checkVersionClickCount = 0;
         public string exePath;
-        private const string WinvverUrl = "https://qbackupper.example/qb2/winver.txt";
+        private const string WinverUrl = "https://qbackupper.example/qb2/winver.txt";
         private const string UpdateZipUrl = "https://qbackupper.example/qb2/qb2_setup.zip";
         private bool IsContextMenuEntryPresent(string registryPath)
         {
@@ -303,7 +303,7 @@ namespace qb2
             try
             {
                 using var http = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-                string txt = (await http.GetStringAsync(WinvverUrl)).Trim();
+                string txt = (await http.GetStringAsync(WinverUrl)).Trim();
                 return Version.TryParse(txt, out var v) ? v : null;
             }
             catch { return null; }
